@@ -1,0 +1,32 @@
+namespace SelveNor.Properties {
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "11.0.0.0")]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase {
+        
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+        
+        public static Settings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+        
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("invalid\\s+api\\s+key")]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        public string CaptureInvalidApiKeyServerResponse {
+            get {
+                return ((string)(this["CaptureInvalidApiKeyServerResponse"]));
+            }
+        }
+        
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("incorrect.+password")]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        public string CaptureInvalidPasswordServerResponse {
+            get {
+                return ((string)(this["CaptureInvalidPasswordServerResponse"]));
+            }
+        }
+    }
+}
