@@ -3,6 +3,7 @@ namespace SelveNor
     using System;
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
+    using SelveNor.Fta;
 
     public class ClassFactory : IClassFactory {
         private SharedSettings _privateSettings;

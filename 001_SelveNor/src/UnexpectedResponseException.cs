@@ -19,7 +19,7 @@ namespace SelveNor
         {
             return new UnexpectedResponseException
                 (
-                    Utils.Format(Messages.CannotParseXmlResponseWithReason, comment, response),
+                    Utils.Format(Messages.CannotParseXmlResponseWithReason, Messages.ApplicationName, response, comment, null),
                     response
                 );
         }
@@ -28,7 +28,7 @@ namespace SelveNor
         {
             UnexpectedResponseException ex = new UnexpectedResponseException
                 (
-                    Utils.Format(Messages.CannotParseXmlResponseNoReason, response),
+                    Utils.Format(Messages.CannotParseXmlResponseNoReason, Messages.ApplicationName, response),
                     response
                 );
             
@@ -39,7 +39,7 @@ namespace SelveNor
         {
             UnexpectedResponseException ex = new UnexpectedResponseException
                 (
-                    Utils.Format(Messages.CannotParseXmlResponseNoReason, response),
+                    Utils.Format(Messages.CannotParseXmlResponseNoReason, Messages.ApplicationName, response),
                     innerEx,
                     response);
             

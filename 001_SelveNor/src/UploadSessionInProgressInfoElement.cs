@@ -3,6 +3,7 @@ namespace SelveNor
     using System;
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
+    using SelveNor.Fta;
 
     public class UploadSessionInProgressInfoElement {
         private Dictionary<Guid, UploadAttachmentSession> sessions = new Dictionary<Guid, UploadAttachmentSession>();

@@ -276,8 +276,8 @@ namespace SelveNor
 
         private static string GetDecimalMask(int decimals)
         {
-            // For example, 2 gives ".00" and 0 or less gives an empty string, which is put in
-            // place of the "X" in the size message masks.
+            // For example, 2 gives ".00" and 0 or less gives an empty string, which becomes the
+            // number format of the "{0}" in the size message masks.
             if (decimals > 0) return "." + new string('0', decimals);
             return "";
         }
@@ -302,11 +302,11 @@ namespace SelveNor
         public static string ToString(TimeSpan timeSpan)
         {
             // Exactly one hour is not more than 1, so it is shown as minutes. Remaining seconds
-            // are dropped in the hour and minute forms.
+            // are dropped in the hour form.
             if (timeSpan.TotalHours > 1) 
                 return Format(Messages.TimeLeft_HoursMin, (int)timeSpan.TotalHours, timeSpan.Minutes);
             else if (timeSpan.TotalMinutes >= 1) 
-                return Format(Messages.TimeLeft_Min, timeSpan.Minutes);
+                return Format(Messages.TimeLeft_Min, timeSpan.Minutes, timeSpan.Seconds);
             // Under a minute, the seconds are passed as a fractional double. Rounding depends on
             // the message mask.
             return Format(Messages.TimeLeft_Sec, timeSpan.TotalSeconds);
@@ -319,8 +319,8 @@ namespace SelveNor
         {
             // The limits are strict, so exactly 1024 bytes shows as bytes and exactly 1048576
             // shows as KB. For example, 1572864 bytes with 1 decimal gives 1.5 MB.
-            if (bytes > 1048576) return Format(Messages.FileSize_MB.Replace("X", GetDecimalMask(mbDecimals)), bytes / 1024.0 / 1024.0);
-            if (bytes > 1024) return Format(Messages.FileSize_KB.Replace("X", GetDecimalMask(kbDecimals)), bytes / 1024.0);
+            if (bytes > 1048576) return Format(Messages.FileSize_MB.Replace("{0}", "{0:0" + GetDecimalMask(mbDecimals) + "}"), bytes / 1024.0 / 1024.0);
+            if (bytes > 1024) return Format(Messages.FileSize_KB.Replace("{0}", "{0:0" + GetDecimalMask(kbDecimals) + "}"), bytes / 1024.0);
             return Format(Messages.FileSize_Bytes, bytes);
         }
 

@@ -150,15 +150,15 @@ namespace SelveNor.Fta {
 
 		/// <summary>
 		/// Measured output length plus the file bytes, which are excluded from that length. A
-		/// chunked file counts only its chunk size; a 300-byte form with one 1000-byte file gives
-		/// 1300.
+		/// chunked file counts only its chunk's bytes, which the file end may cut short; a
+		/// 300-byte form with one 1000-byte file gives 1300.
 		/// </summary>
 		public long GetContentLength() {
 			long n = _lastLength;
 			foreach (FieldData field in _allFields) {
 				if (!String.IsNullOrEmpty(field.FilePath)) {
 					if (field.ChunkInfo != null) {
-						n += field.ChunkInfo.Value.Size;
+						n += (long)Math.Min(field.ChunkInfo.Value.Size, (ulong)new FileInfo(field.FilePath).Length - field.ChunkInfo.Value.Start);
 					}
 					else {
 						n += new FileInfo(field.FilePath).Length;

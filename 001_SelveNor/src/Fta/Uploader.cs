@@ -1338,7 +1338,7 @@ namespace SelveNor.Fta {
 			} catch (Exception ex) {
 				try {
 					Utils.TraceError(Utils.Format("Error while loading xml: {0}\r\n{1}", respString, ex.ToString()));
-					factory.Factory.UiHelper.UiNotifyError(Messages.GenericHttpError + Environment.NewLine + Environment.NewLine + respString);
+					factory.Factory.UiHelper.UiNotifyError(Utils.Format(Messages.GenericHttpError, ex.Message, respString));
 				} catch {
 					// muting
 				}
@@ -1423,7 +1423,7 @@ namespace SelveNor.Fta {
 						if (httpResponse.StatusCode == HttpStatusCode.OK) {
 							return text;
 						}
-						var sbError = Utils.Format(Messages.InvalidResponse,
+						var sbError = Utils.Format(Messages.InvalidResponse + " ({0} {1})",
 							httpResponse.StatusCode, httpResponse.StatusDescription) + " @ " + request.Method
 							+ " " + request.RequestUri.ToString();
 						throw new TransparentException(sbError);

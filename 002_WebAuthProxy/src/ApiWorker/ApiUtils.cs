@@ -1,4 +1,4 @@
-using SelveNorCore;
+using SelveNor;
 using System;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;

@@ -65,6 +65,11 @@ namespace WebAuthProxy.ApiWorker
 
         }
 
+        public LdapWorker(NameValueCollection settings, HttpContext context)
+            : this(settings, context.User.Identity.Name, new HttpContextCache { Context = context })
+        {
+        }
+
         private static string toNull(string s)
         {
             if (!String.IsNullOrEmpty(s))

@@ -1,0 +1,15 @@
+namespace SelveNor.Wcf
+{
+    public enum DialogAfterUpload
+    {
+        No,
+        Yes
+    }
+
+    public enum UploadingState
+    {
+        None
+    }
+
+    public delegate IUploaderService GetUploaderServiceHandler();
+}
