@@ -1,0 +1,65 @@
+using System.IO;
+using SelveNor.Fta;
+using Xunit;
+
+namespace SelveNor.Tests
+{
+    [Collection("server")]
+    public class SignInTests
+    {
+        private readonly StubServer server;
+
+        public SignInTests(StubServer server)
+        {
+            this.server = server;
+        }
+
+        [Fact]
+        public void SignInReadsPolicyAndSavesSettings()
+        {
+            KeySession.Instance.Reset();
+            var settings = SharedSettings.CurrentInstance;
+            settings.DefaultBaseUrl = server.BaseUrl;
+            settings.UserName = "alice@example.com";
+
+            using (var uploader = new Uploader(ClassFactory.Instance))
+            {
+                uploader.CheckLogOn(settings, "alice-pass");
+                uploader.Init();
+            }
+
+            Assert.Equal("ALICEKEY0001", settings.PersistedApiKey);
+            Assert.Equal(20500, settings.ServerVersionSequenceNumber);
+            Assert.Equal(64u * 1024, settings.ChunkLengthToUpload);
+
+            // Another process writing the file makes CurrentInstance load it again.
+            var file = Path.Combine(SharedSettings.DataFolder, "liquid.xml");
+            File.SetLastWriteTimeUtc(file, File.GetLastWriteTimeUtc(file).AddSeconds(-5));
+            var reloaded = SharedSettings.CurrentInstance;
+            Assert.NotSame(settings, reloaded);
+            Assert.Equal("ALICEKEY0001", reloaded.PersistedApiKey);
+            Assert.Equal(server.BaseUrl, reloaded.DefaultBaseUrl);
+            Assert.Equal(new[] { "exe", "bat" }, reloaded.BlockedExtensionsArray);
+        }
+
+        [Fact]
+        public void WrongPasswordIsInvalidPassword()
+        {
+            var ex = Assert.Throws<UploadException>(() => server.SignIn("alice@example.com", "wrong"));
+            Assert.Equal(UploadErrorCode.InvalidPassword, ex.ErrorCode);
+        }
+
+        [Fact]
+        public void AdministratorGetsApiKeyForEmail()
+        {
+            KeySession.Instance.Reset();
+            var settings = new SharedSettings { DefaultBaseUrl = server.BaseUrl, OnetimeApiKey = "ADMINKEY0001" };
+            using (var uploader = new Uploader(new ClassFactory(settings)))
+            {
+                Assert.Equal("BOBKEY000001", uploader.GetApiKeyForEmail("bob@example.com"));
+                var ex = Assert.Throws<ServerReportedException>(() => uploader.GetApiKeyForEmail("nobody@example.com"));
+                Assert.Contains("nobody@example.com", ex.Message);
+            }
+        }
+    }
+}
