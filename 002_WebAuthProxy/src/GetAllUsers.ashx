@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="GetAllUsers.ashx.cs" Class="WebAuthProxy.GetAllUsers" %>

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="GetApiKey.ashx.cs" Class="WebAuthProxy.GetApiKey" %>

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="GetUserApiKey.ashx.cs" Class="WebAuthProxy.GetUserApiKey" %>
