@@ -50,6 +50,20 @@ namespace SelveNor.Tests
         }
 
         [Fact]
+        public void InvalidApiKeyIsForgotten()
+        {
+            KeySession.Instance.Reset();
+            var settings = new SharedSettings { DefaultBaseUrl = server.BaseUrl, PersistedApiKey = "REVOKED" };
+            using (var uploader = new Uploader(new ClassFactory(settings)))
+            {
+                var ex = Assert.Throws<UploadException>(() => uploader.Execute(() => uploader.GetAttachmentInfos()));
+                Assert.Equal(UploadErrorCode.InvalidApiKey, ex.ErrorCode);
+            }
+            Assert.Equal("", settings.PersistedApiKey);
+            Assert.Null(KeySession.Instance.CurrentKey);
+        }
+
+        [Fact]
         public void AdministratorGetsApiKeyForEmail()
         {
             KeySession.Instance.Reset();
