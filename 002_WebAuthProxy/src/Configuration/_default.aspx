@@ -19,6 +19,7 @@
                 row.insertCell(-1).innerHTML = user.UserName;
                 row.insertCell(-1).innerHTML = user.Email;
                 var button = document.createElement("button");
+                button.type = "button";
                 button.textContent = "Get key";
                 button.onclick = function () {
                     var email = document.createElement("textarea");
