@@ -32,6 +32,8 @@ namespace SelveNor
         /// Returns null when request and response files are not written.
         /// </summary>
         string GetWriteTraceFile(string filePrefix, string fileSuffix);
+
+        void StartTracing(object traceHost);
     }
 
     public interface ITracer : IDisposable

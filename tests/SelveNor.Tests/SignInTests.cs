@@ -71,6 +71,7 @@ namespace SelveNor.Tests
             using (var uploader = new Uploader(new ClassFactory(settings)))
             {
                 Assert.Equal("BOBKEY000001", uploader.GetApiKeyForEmail("bob@example.com"));
+                Assert.Equal("YURIKEY00001", uploader.GetApiKeyForEmail("yuri+files@example.net"));
                 var ex = Assert.Throws<ServerReportedException>(() => uploader.GetApiKeyForEmail("nobody@example.com"));
                 Assert.Contains("nobody@example.com", ex.Message);
             }

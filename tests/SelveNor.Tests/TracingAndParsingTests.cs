@@ -27,7 +27,7 @@ namespace SelveNor.Tests
                 new Uri(server.BaseUrl));
 
             var factory = new ClassFactory(settings);
-            ((DefaultTracingModule)factory.TracingModule).StartTracing(this);
+            factory.TracingModule.StartTracing(this);
             using (var uploader = new Uploader(factory))
             {
                 uploader.GetAttachmentInfos();

@@ -270,7 +270,7 @@ namespace SelveNor.Fta {
 		public string GetApiKeyForEmail(string email) {
 
 			var request = CreateRequest(SelectedSettings.GetUri("/account/api_key?email="
-				+ Uri.EscapeUriString(email).Replace("@", "%40")));
+				+ Uri.EscapeDataString(email)));
 
 			using (ITracer w = GetRequestTracer(request)) {
 				SetRequest(request, w, SelectedSettings);
