@@ -48,7 +48,7 @@ namespace SelveNor.Fta {
 			using (var file = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read)) {
 				var fileLength = (ulong)file.Length;
 				ulong start = chunkInfo.HasValue ? chunkInfo.Value.Start : 0;
-				ulong left = chunkInfo.HasValue ? Math.Min(chunkInfo.Value.Size, fileLength - start) : fileLength;
+				ulong left = GetPartLength(fileLength, chunkInfo);
 				file.Seek((long)start, SeekOrigin.Begin);
 
 				var buffer = new byte[CopyBufferSize];
@@ -78,6 +78,14 @@ namespace SelveNor.Fta {
 				}
 				target.Flush();
 			}
+		}
+
+		/// <summary>
+		/// The file bytes a part carries: the whole file, or the chunk, which the file end may cut
+		/// short. GetContentLength announces what CopyFile writes.
+		/// </summary>
+		private static ulong GetPartLength(ulong fileLength, ChunkInfoElement? chunkInfo) {
+			return chunkInfo.HasValue ? Math.Min(chunkInfo.Value.Size, fileLength - chunkInfo.Value.Start) : fileLength;
 		}
 
 		private void OnUploadFileInProgress(UploadFileEventArgs args) {

@@ -157,12 +157,7 @@ namespace SelveNor.Fta {
 			long n = _lastLength;
 			foreach (FieldData field in _allFields) {
 				if (!String.IsNullOrEmpty(field.FilePath)) {
-					if (field.ChunkInfo != null) {
-						n += (long)Math.Min(field.ChunkInfo.Value.Size, (ulong)new FileInfo(field.FilePath).Length - field.ChunkInfo.Value.Start);
-					}
-					else {
-						n += new FileInfo(field.FilePath).Length;
-					}
+					n += (long)GetPartLength((ulong)new FileInfo(field.FilePath).Length, field.ChunkInfo);
 				}
 			}
 			return n;
