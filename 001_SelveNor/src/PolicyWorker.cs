@@ -37,12 +37,13 @@ namespace SelveNor
 
                 // The XPath is asked first, then the property name, as ValueKey.AllKeys gives them.
                 var key = new ValueKey(property.Name, attribute.XPath);
-                if (!source.GetValue(key).HasValue)
+                var found = source.GetValue(key);
+                if (!found.HasValue)
                 {
                     continue;
                 }
 
-                var value = ReadValue(source, key, property, attribute) ?? GetDefaultValue(property, attribute);
+                var value = ReadValue(source, key, found.Value, property, attribute) ?? GetDefaultValue(property, attribute);
                 if (value == null)
                 {
                     continue;
@@ -57,9 +58,10 @@ namespace SelveNor
         }
 
         /// <summary>
-        /// Gives the provider's value converted to the property type, or null when it cannot be.
+        /// Gives the provider's value (raw, as GetValue found it) converted to the property type,
+        /// or null when it cannot be.
         /// </summary>
-        private static object ReadValue(ISharedSettingsValueProvider source, ValueKey key, PropertyInfo property, ServerConfigurableSettingAttribute attribute)
+        private static object ReadValue(ISharedSettingsValueProvider source, ValueKey key, object raw, PropertyInfo property, ServerConfigurableSettingAttribute attribute)
         {
             var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
             if (type == typeof(bool))
@@ -76,7 +78,7 @@ namespace SelveNor
                 }
 
                 // A plain text value is split, by default on commas and semicolons.
-                var text = source.GetValue(key).Value as string;
+                var text = raw as string;
                 var separators = attribute is ServerConfigurableStringArraySettingAttribute
                     ? ((ServerConfigurableStringArraySettingAttribute)attribute).ValueSeparators
                     : null;
@@ -85,13 +87,11 @@ namespace SelveNor
 
             if (type == typeof(string))
             {
-                var raw = source.GetValue(key).Value;
                 return raw == null ? null : Convert.ToString(raw, CultureInfo.InvariantCulture);
             }
 
             if (type.IsEnum)
             {
-                var raw = source.GetValue(key).Value;
                 var text = raw as string;
                 try
                 {
