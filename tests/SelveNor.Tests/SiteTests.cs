@@ -114,9 +114,9 @@ namespace SelveNor.Tests
         public void GetAllUsersListsDirectoryForAdministrators()
         {
             // svc-backup and guest@partner.example are excluded, then the list is cut to four.
-            Assert.Equal(new[] { "alice@example.com", "bob@example.com", "dave@example.com", "erin@example.com" },
-                Emails(Send(Url(0, "GetAllUsers.ashx"), "sysadmin")));
-            Assert.Contains("\"UserName\":\"CORP\\\\alice\"", Send(Url(0, "GetAllUsers.ashx"), "sysadmin"));
+            var users = Send(Url(0, "GetAllUsers.ashx"), "sysadmin");
+            Assert.Equal(new[] { "alice@example.com", "bob@example.com", "dave@example.com", "erin@example.com" }, Emails(users));
+            Assert.Contains("\"UserName\":\"CORP\\\\alice\"", users);
 
             Assert.Equal("{\"Error\":\"You do not have Administrator permissions in Windows domain\",\"Success\":false,\"Users\":null}",
                 Send(Url(0, "GetAllUsers.ashx"), @"CORP\alice"));
