@@ -74,6 +74,9 @@ namespace SelveNor.Tests
             Assert.Contains("<span id=\"currentEmail\">alice@example.com</span>", Send(Url(0, ""), @"CORP\alice"));
             // Not in the directory, only in App_Data/Emails.txt.
             Assert.Contains("<span id=\"currentEmail\">frank@example.com</span>", Send(Url(0, ""), "frank"));
+            // Two carols in the directory, none named CORP\carol: the one whose distinguished name
+            // App_Data/NetBiosDomainNamesInAD.txt gives for CORP, not the first.
+            Assert.Contains("<span id=\"currentEmail\">carol@example.com</span>", Send(Url(0, ""), @"CORP\carol"));
 
             var unknown = Send(Url(0, ""), "nobody");
             Assert.Contains("<li>Email could not be resolved.</li>", unknown);
@@ -134,6 +137,8 @@ namespace SelveNor.Tests
 
             var unknown = Send(Url(0, "GetUserApiKey.ashx?email=nobody%40example.com&id=8"), "sysadmin");
             Assert.StartsWith("{\"ApiKey\":\"No user with email nobody@example.com", unknown);
+            // The server's reply in the message is HTML-encoded, as the page inserts it as markup.
+            Assert.Contains("&lt;error&gt;", unknown);
             Assert.EndsWith("\"Id\":8,\"Success\":false}", unknown);
 
             Assert.Equal("{\"ApiKey\":\"You do not have Administrator permissions in Windows domain\",\"Id\":0,\"Success\":false}",

@@ -299,6 +299,7 @@ namespace WebAuthProxy.ApiWorker
                             if (GetUserName(result).Equals(userName))
                             {
                                 returnValue = email;
+                                emailDistinguishedName = null;
                                 break;
                             }
                             else if (String.IsNullOrEmpty(emailDistinguishedName))
@@ -316,7 +317,7 @@ namespace WebAuthProxy.ApiWorker
                                         // is case-sensitive.
                                         if (useraddr.Contains(domainMatchSubstring))
                                         {
-                                            emailDistinguishedName = useraddr;
+                                            emailDistinguishedName = email;
                                             break;
                                         }
                                     }
@@ -325,8 +326,9 @@ namespace WebAuthProxy.ApiWorker
                         }
                     }
                 }
-                // Only used when no result carried an address.
-                if (String.IsNullOrEmpty(returnValue))
+                // Without an exact account match, the address of the first result whose
+                // distinguished name holds the user's domain wins over the first address.
+                if (!String.IsNullOrEmpty(emailDistinguishedName))
                     returnValue = emailDistinguishedName;
             }
             return returnValue;

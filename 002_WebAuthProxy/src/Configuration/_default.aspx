@@ -5,7 +5,7 @@
     <table id="users"><tr><th>User</th><th>Email</th><th>API key</th></tr></table>
     <p id="usersError"></p>
     <script>
-        // Names and emails arrive HTML-encoded; key replies carry back the id they were asked with.
+        // Names, emails and errors arrive HTML-encoded; key replies carry back the id they were asked with.
         function getJson(url, done) {
             var request = new XMLHttpRequest();
             request.onload = function () { done(JSON.parse(request.responseText)); };
@@ -25,7 +25,7 @@
                     var email = document.createElement("textarea");
                     email.innerHTML = user.Email;
                     getJson("../GetUserApiKey.ashx?email=" + encodeURIComponent(email.value) + "&id=" + id, function (key) {
-                        document.getElementById("users").rows[key.Id + 1].cells[2].textContent = key.ApiKey;
+                        document.getElementById("users").rows[key.Id + 1].cells[2].innerHTML = key.ApiKey;
                     });
                 };
                 row.insertCell(-1).appendChild(button);

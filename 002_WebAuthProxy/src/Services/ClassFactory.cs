@@ -115,8 +115,7 @@ namespace WebAuthProxy.Services
 
                     using (var ctxUser = new PrincipalContext(ContextType.Domain, machineName, null))
                     {
-                        var up = UserPrincipal.FindByIdentity(ctxUser, IdentityType.SamAccountName, userName);
-
+                        using (var up = UserPrincipal.FindByIdentity(ctxUser, IdentityType.SamAccountName, userName))
                         using (var ctx = new PrincipalContext(ContextType.Machine))
                         {
                             foreach (var groupName in administratorGroup.Split('|'))

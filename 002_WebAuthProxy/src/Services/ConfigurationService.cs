@@ -43,7 +43,7 @@ namespace WebAuthProxy.Services
         }
 
         /// <summary>
-        /// A failure's message is returned in ApiKey with Success false, instead of throwing.
+        /// A failure's message is returned encoded in ApiKey with Success false, instead of throwing.
         /// </summary>
         public ApiKeyInfo GetUserApiKey(string email, int id)
         {
@@ -57,7 +57,7 @@ namespace WebAuthProxy.Services
             }
             catch (Exception ex)
             {
-                apiKey.ApiKey = ex.Message;
+                apiKey.ApiKey = Encode(ex.Message);
                 apiKey.Success = false;
             }
             return apiKey;
