@@ -60,8 +60,6 @@ namespace SelveNor
 
                 var combinedProtocols =
                         (SecurityProtocolTypePrivate)ServicePointManager.SecurityProtocol
-                     | SecurityProtocolTypePrivate.Ssl3
-                     | SecurityProtocolTypePrivate.Tls
                      | SecurityProtocolTypePrivate.Tls11;
 
                 try
@@ -81,7 +79,7 @@ namespace SelveNor
                     }
                     catch (Exception e)
                     {
-                        System.Diagnostics.Trace.TraceError("Unable to adjust ServicePointManager.SecurityProtocol to use Ssl3,Tls,Tls11 and Tls12: " + e.Message);
+                        System.Diagnostics.Trace.TraceError("Unable to adjust ServicePointManager.SecurityProtocol to use Tls11 and Tls12: " + e.Message);
                     }
                 }
 

@@ -254,6 +254,14 @@ namespace SelveNor
                 }
             }
 
+            public override void Write(char value)
+            {
+                foreach (var writer in this._copyTo)
+                {
+                    writer.Write(value);
+                }
+            }
+
             public override System.Text.Encoding Encoding
             {
                 get

@@ -292,7 +292,7 @@ namespace SelveNor
 			get { return overrideAttachFileDialog; }
 			set { overrideAttachFileDialog = value; }
 		}
-		private uint overrideAttachFileDialog = 0;
+		private uint overrideAttachFileDialog = 2;
 
 		[DefaultValue(true)]
 		[ServerConfigurableSetting("user/change_expiration")]
@@ -459,11 +459,11 @@ namespace SelveNor
 
 		[DefaultValue(true)]
 		[ServerConfigurableSetting("user/enable_send_folders")]
-		public bool ShowButtonAttachFolder { get; set; }
+		public bool ShowButtonAttachFolder { get; set; } = true;
 
 		[DefaultValue(10)]
 		[ServerConfigurableSetting]
-		public int ConnectWindowsAgentTimeout { get; set; }
+		public int ConnectWindowsAgentTimeout { get; set; } = 10;
 
 		[ServerConfigurableSetting("user/api_enable_secure_send")]
 		[DefaultValue(true)]
@@ -739,28 +739,30 @@ namespace SelveNor
 			get
 			{
 				// early handling of file changes (the changes in-proc are handled with Saved event)
-				if (_instance != null)
+				// The instance is read once, as another thread may drop the static field meanwhile.
+				var current = _instance;
+				if (current != null)
 				{
-					if (_instance._fileInfo != null)
+					if (current._fileInfo != null)
 					{
-						_instance._fileInfo.Refresh();
+						current._fileInfo.Refresh();
 						bool outOfDate = false;
-						if (_instance._fileInfo.Exists)
+						if (current._fileInfo.Exists)
 						{
-							var time = _instance._fileInfo.LastWriteTimeUtc;
-							var prev = _instance.LastModifiedUtc;
+							var time = current._fileInfo.LastWriteTimeUtc;
+							var prev = current.LastModifiedUtc;
 							outOfDate = !prev.HasValue || time != prev.Value;
 						}
 
 						if (outOfDate)
 						{
-							_instance = null;
+							_instance = current = null;
 						}
 					}
 				}
 
 				// old logics with late handling of reset
-				if (_instance == null)
+				if (current == null)
 				{
 					// Double-checked so only one thread loads the file while others wait and reuse
 					// the result.
@@ -814,9 +816,10 @@ namespace SelveNor
 								_instance = new SharedSettings();
 							}
 						}
+						current = _instance;
 					}
 				}
-				return _instance;
+				return current;
 			}
 		}
 
@@ -952,7 +955,7 @@ namespace SelveNor
 		/// <summary>
 		/// ApiVersion retrieved from the currect server
 		/// </summary>
-		public int ApiVersion { get; set; }
+		public int ApiVersion { get; set; } = 1;
 
 		[ServerConfigurableSetting("user/version_numeric")]
 		/// <summary>

@@ -291,16 +291,19 @@ namespace SelveNor
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         private void Save()
         {
-            try
+            lock (this.syncLock)
             {
-                using (var sw = File.Create(this._xmlFilePath))
+                try
                 {
-                    ser.Serialize(sw, this);
+                    using (var sw = File.Create(this._xmlFilePath))
+                    {
+                        ser.Serialize(sw, this);
+                    }
                 }
-            }
-            catch (Exception e)
-            {
-                Utils.Trace(e);
+                catch (Exception e)
+                {
+                    Utils.Trace(e);
+                }
             }
         }
 

@@ -301,9 +301,9 @@ namespace SelveNor
         /// <returns></returns>
         public static string ToString(TimeSpan timeSpan)
         {
-            // Exactly one hour is not more than 1, so it is shown as minutes. Remaining seconds
-            // are dropped in the hour form.
-            if (timeSpan.TotalHours > 1) 
+            // From one hour up, hours and minutes are shown. Remaining seconds are dropped in the
+            // hour form.
+            if (timeSpan.TotalHours >= 1) 
                 return Format(Messages.TimeLeft_HoursMin, (int)timeSpan.TotalHours, timeSpan.Minutes);
             else if (timeSpan.TotalMinutes >= 1) 
                 return Format(Messages.TimeLeft_Min, timeSpan.Minutes, timeSpan.Seconds);

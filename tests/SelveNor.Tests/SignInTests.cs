@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using SelveNor.Fta;
 using Xunit;
@@ -32,6 +33,12 @@ namespace SelveNor.Tests
             Assert.Equal(20500, settings.ServerVersionSequenceNumber);
             Assert.Equal(64u * 1024, settings.ChunkLengthToUpload);
 
+            // Values equal to their [DefaultValue] are left out of the file, and still come back.
+            settings.OverrideAttachFileDialog = 2;
+            settings.ShowButtonAttachFolder = true;
+            settings.ConnectWindowsAgentTimeout = 10;
+            settings.Save();
+
             // Another process writing the file makes CurrentInstance load it again.
             var file = Path.Combine(SharedSettings.DataFolder, "liquid.xml");
             File.SetLastWriteTimeUtc(file, File.GetLastWriteTimeUtc(file).AddSeconds(-5));
@@ -40,6 +47,19 @@ namespace SelveNor.Tests
             Assert.Equal("ALICEKEY0001", reloaded.PersistedApiKey);
             Assert.Equal(server.BaseUrl, reloaded.DefaultBaseUrl);
             Assert.Equal(new[] { "exe", "bat" }, reloaded.BlockedExtensionsArray);
+            Assert.Equal(2u, reloaded.OverrideAttachFileDialog);
+            Assert.True(reloaded.ShowButtonAttachFolder);
+            Assert.Equal(10, reloaded.ConnectWindowsAgentTimeout);
+
+            // A failed read of the server's settings is tried again with the same key.
+            var offline = new SharedSettings { DefaultBaseUrl = "http://127.0.0.1:1/", PersistedApiKey = "ALICEKEY0001" };
+            using (var uploader = new Uploader(new ClassFactory(offline)))
+            {
+                Assert.ThrowsAny<Exception>(() => uploader.Init());
+                offline.DefaultBaseUrl = server.BaseUrl;
+                uploader.Init();
+            }
+            Assert.Equal(20500, offline.ServerVersionSequenceNumber);
         }
 
         [Fact]

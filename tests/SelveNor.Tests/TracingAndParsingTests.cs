@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using SelveNor.Fta;
 using Xunit;
 
@@ -36,6 +37,16 @@ namespace SelveNor.Tests
             Assert.Contains("Started, version", File.ReadAllText(Path.Combine(logs, "SelveNor.Tests.log")));
             Assert.Contains(server.BaseUrl + "attachments.xml", File.ReadAllText(Directory.GetFiles(responses, "*_request.htm")[0]));
             Assert.Contains("<attachments>", File.ReadAllText(Directory.GetFiles(responses, "*_response.htm")[0]));
+
+            // Lines and single characters written through a request tracer reach the copy.
+            var copy = new StringWriter();
+            using (var tracer = factory.TracingModule.GetRequestTracer((HttpWebRequest)WebRequest.Create(server.BaseUrl + "message")))
+            using (var writer = tracer.GetWriter(copy))
+            {
+                writer.WriteLine("<message>");
+                writer.Write('x');
+            }
+            Assert.Equal("<message>" + Environment.NewLine + "x", copy.ToString());
         }
 
         [Fact]

@@ -600,8 +600,8 @@ namespace SelveNor.Fta {
 					checkSettings = settings.PersistedApiKey;
 				}
 				if (keySettingsRead != checkSettings) {
-					keySettingsRead = checkSettings;
 					ReadSettings(settings);
+					keySettingsRead = checkSettings;
 				}
 			}
 			return settings;

@@ -143,9 +143,11 @@ namespace SelveNor.Wcf {
 					}
 					catch (CommunicationException) {
 						_uploaderService = null;
+						CloseFactory();
 					}
 					catch (ObjectDisposedException) {
 						_uploaderService = null;
+						CloseFactory();
 					}
 				}
 				if (_uploaderService == null) {
